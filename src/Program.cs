@@ -40,11 +40,11 @@ class Program
 				// truncates, so the two can differ by one.
 				var liveVolume = (int)Math.Round(data.MasterVolume * 100.0f, MidpointRounding.AwayFromZero);
 				var liveMute = data.Muted;
-				trayIcon.Icon = GenerateIcon(liveVolume, liveMute);
-				// The notification arrives on an audio thread, so the overlay is posted to the UI
-				// context captured above; it is null if Main had none.
+				// The notification arrives on an audio thread, so the icon and the overlay are posted
+				// to the UI context captured above; it is null if Main had none.
 				uiContext?.Post(_ =>
 				{
+					trayIcon.Icon = GenerateIcon(liveVolume, liveMute);
 					VolumeIndicatorManager.Show(liveVolume, liveMute);
 				}, null);
 			};
