@@ -34,7 +34,7 @@ public static class VolumeIndicatorManager
 		popup = new IndicatorForm
 		{
 			BackColor = Color.Black,
-			Size = new Size(120, 20),
+			Size = new Size(120, 40),
 			TopMost = true,
 			ShowInTaskbar = false,
 			Opacity = 0.8,
