@@ -87,8 +87,7 @@ public class VolumeIndicatorTests
 	{
 		var dir = NewDirectory();
 		var exe = typeof(VolumeIndicatorManager).Assembly.Location;
-		var onWindows = Environment.OSVersion.Platform == PlatformID.Win32NT;
-		using var process = Process.Start(new ProcessStartInfo(onWindows ? exe : "mono", onWindows ? "" : $"\"{exe}\"") { WorkingDirectory = dir, UseShellExecute = false })!;
+		using var process = Process.Start(new ProcessStartInfo("mono", $"\"{exe}\"") { WorkingDirectory = dir, UseShellExecute = false })!;
 		try
 		{
 			var log = Path.Combine(dir, "VoluBar-crash.log");
