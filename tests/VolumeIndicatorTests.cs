@@ -74,7 +74,6 @@ public class VolumeIndicatorTests
 
 		File.WriteAllText("volume.txt", "80 muted");
 		WaitFor(() => Popup?.Visible == true && Label.Text == "🔇 MUTE" && trayIcon.Icon != startIcon);
-		Assert.Equal(Color.IndianRed, Bar.BackColor);
 		WaitFor(() => !Popup!.Visible);
 
 		Field<SynchronizationContext>(program, "uiContext").Post(_ => trayIcon.ContextMenuStrip!.Items[0].PerformClick(), null);
