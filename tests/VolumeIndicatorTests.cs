@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
@@ -19,6 +20,14 @@ public class VolumeIndicatorTests
 	// SynchronizationContext callback to the thread that created the first control.
 	static VolumeIndicatorTests()
 	{
+		// WinForms tries the X display once per process; wait until xvfb-run's display answers,
+		// and keep this connection open so that the server does not reset under the tests.
+		var end = DateTime.Now.AddSeconds(30);
+		while (XOpenDisplay(IntPtr.Zero) == IntPtr.Zero)
+		{
+			if (DateTime.Now > end) throw new InvalidOperationException($"no X display: DISPLAY={Environment.GetEnvironmentVariable("DISPLAY")}, XAUTHORITY={Environment.GetEnvironmentVariable("XAUTHORITY")}, host {Environment.MachineName}");
+			Thread.Sleep(100);
+		}
 		Thread thread = new(() =>
 		{
 			foreach (var action in uiWork.GetConsumingEnumerable()) action();
@@ -26,6 +35,9 @@ public class VolumeIndicatorTests
 		thread.SetApartmentState(ApartmentState.STA);
 		thread.Start();
 	}
+
+	[DllImport("libX11")]
+	static extern IntPtr XOpenDisplay(IntPtr name);
 
 	static Task OnUiThread(Action action)
 	{
