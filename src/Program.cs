@@ -2,6 +2,7 @@ using NAudio.CoreAudioApi;
 using System;
 using System.Drawing;
 using System.IO;
+using System.Runtime.InteropServices;
 using System.Threading;
 using System.Windows.Forms;
 
@@ -10,6 +11,9 @@ class Program
 	static MMDevice device;
 	static NotifyIcon trayIcon = new();
 	public static SynchronizationContext? uiContext;
+
+	[DllImport("user32.dll")]
+	static extern bool DestroyIcon(IntPtr handle);
 
 	[STAThread]
 	static void Main()
@@ -41,10 +45,13 @@ class Program
 				var liveVolume = (int)Math.Round(data.MasterVolume * 100.0f, MidpointRounding.AwayFromZero);
 				var liveMute = data.Muted;
 				// The notification arrives on an audio thread, so the icon and the overlay are posted
-				// to the UI context captured above; it is null if Main had none.
+				// to the UI context captured above; it is null if Main had none. The icon replaced is
+				// disposed, so changes do not pile up icons.
 				uiContext?.Post(_ =>
 				{
+					var previousIcon = trayIcon.Icon;
 					trayIcon.Icon = GenerateIcon(liveVolume, liveMute);
+					previousIcon?.Dispose();
 					VolumeIndicatorManager.Show(liveVolume, liveMute);
 				}, null);
 			};
@@ -80,7 +87,7 @@ class Program
 
 	static Icon GenerateIcon(int volume, bool muted)
 	{
-		Bitmap bmp = new(32, 32);
+		using Bitmap bmp = new(32, 32);
 		using Graphics g = Graphics.FromImage(bmp);
 		g.Clear(Color.White);
 
@@ -96,6 +103,11 @@ class Program
 		float y = (32 - size.Height) / 2;
 		g.DrawString(display, font, brush, x, y);
 
-		return Icon.FromHandle(bmp.GetHicon()); // GDI+ API
+		// FromHandle does not own the HICON, so an owned copy is returned and the HICON destroyed;
+		// off Windows there is no user32 to destroy it with.
+		var hIcon = bmp.GetHicon(); // GDI+ API
+		var icon = (Icon)Icon.FromHandle(hIcon).Clone();
+		if (Environment.OSVersion.Platform == PlatformID.Win32NT) DestroyIcon(hIcon);
+		return icon;
 	}
 }

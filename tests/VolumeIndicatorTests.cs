@@ -86,6 +86,7 @@ public class VolumeIndicatorTests
 
 		File.WriteAllText("volume.txt", "80 muted");
 		WaitFor(() => Popup?.Visible == true && Label.Text == "🔇 MUTE" && trayIcon.Icon != startIcon);
+		Assert.Throws<ObjectDisposedException>(() => startIcon.ToBitmap());
 		WaitFor(() => !Popup!.Visible);
 
 		Field<SynchronizationContext>(program, "uiContext").Post(_ => trayIcon.ContextMenuStrip!.Items[0].PerformClick(), null);
