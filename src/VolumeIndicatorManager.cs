@@ -87,7 +87,7 @@ public static class VolumeIndicatorManager
 		popup.Show();
 		Application.DoEvents(); // ハンドル強制生成
 		popup.Hide();
-		popup.Opacity = 1.0;
+		popup.Opacity = 0.8;
 	}
 
 	static void UpdatePopup(int volume, bool muted)
@@ -96,15 +96,15 @@ public static class VolumeIndicatorManager
 
 		var screen = Screen.PrimaryScreen!.WorkingArea!;
 		// Placed 20 px from the right and 20 px from the top of the primary screen's working area.
-		popup!.Location = new Point(screen.Right - popup.Width - 20, 20);
+		popup!.Location = new Point(screen.Right - popup.Width - 20, screen.Top + 20);
 
 		if (!popup.Visible)
 		{
 			popup.Show();
 		}
 
-		// Width scales with volume: at 50 and a 112 px client width the bar is 56 px.
-		int barWidth = (int)(popup.ClientSize.Width * (volume / 100.0));
+		// Width scales with volume within the bar's padded container: at 50 and 110 px the bar is 55 px.
+		int barWidth = (int)(bar!.Parent!.DisplayRectangle.Width * (volume / 100.0));
 		bar!.Width = barWidth;
 		bar.BackColor = muted ? Color.IndianRed : Color.White;
 

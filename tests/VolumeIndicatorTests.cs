@@ -126,7 +126,7 @@ public class VolumeIndicatorTests
 			Assert.True(Label.Height >= Label.PreferredHeight, "the label is too short for its text");
 
 			VolumeIndicatorManager.Show(50, false);
-			Assert.Equal(Popup.ClientSize.Width / 2, Bar.Width);
+			Assert.Equal(55, Bar.Width);
 			Assert.Equal(Color.White, Bar.BackColor);
 			VolumeIndicatorManager.Show(50, true);
 			Assert.Equal(Color.IndianRed, Bar.BackColor);
