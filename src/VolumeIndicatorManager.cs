@@ -94,7 +94,7 @@ public static class VolumeIndicatorManager
 	{
 		label!.Text = GetVolumeText(volume, muted);
 
-		var screen = Screen.PrimaryScreen!.WorkingArea!;
+		var screen = Screen.PrimaryScreen!.WorkingArea;
 		// Placed 20 px from the right and 20 px from the top of the primary screen's working area.
 		popup!.Location = new Point(screen.Right - popup.Width - 20, screen.Top + 20);
 
@@ -104,8 +104,7 @@ public static class VolumeIndicatorManager
 		}
 
 		// Width scales with volume within the bar's padded container: at 50 and 110 px the bar is 55 px.
-		int barWidth = (int)(bar!.Parent!.DisplayRectangle.Width * (volume / 100.0));
-		bar!.Width = barWidth;
+		bar!.Width = (int)(bar.Parent!.DisplayRectangle.Width * (volume / 100.0));
 		bar.BackColor = muted ? Color.IndianRed : Color.White;
 
 		popup.BringToFront();
